@@ -1,0 +1,110 @@
+using System;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.Extensions.Logging;
+using RalraTra.Web.Rest.Results;
+
+namespace RalraTra.Web.Rest.Filters
+{
+    /// <summary>
+    /// Wraps every controller result in the uniform envelope; failures and empty results become
+    /// error-detail results.
+    /// </summary>
+    public class ApiResponseFilter : IAsyncResultFilter
+    {
+        private readonly ILogger<ApiResponseFilter> _logger;
+        private static readonly JsonSerializerOptions LogSerializationOptions = new()
+        {
+            WriteIndented = true
+        };
+
+        public ApiResponseFilter(ILogger<ApiResponseFilter> logger) {
+            _logger = logger;
+        }
+
+        public async Task OnResultExecutionAsync(ResultExecutingContext context, ResultExecutionDelegate next) {
+
+			// Bare status-code results are turned into object results with no value, so they
+			// follow the empty-value path.
+			var result = context.Result switch
+            {
+                ObjectResult objectResult => objectResult,
+                StatusCodeResult statusCodeResult => new ObjectResult(null)
+                {
+                    StatusCode = statusCodeResult.StatusCode
+                },
+                _ => null
+            };
+
+            var value = result?.Value;
+            // A result without an explicit status counts as 200.
+            var statusCode = result?.StatusCode ?? 200;
+
+            // A null value is treated as a failure even with a 2xx status, so an empty 200 or 204
+            // becomes an error-detail result.
+            if (result == null || result.Value == null || statusCode >= 400)
+            {
+                var placeholderKey = new
+                {
+                    Filter = nameof(ApiResponseFilter),
+                    Method = nameof(OnResultExecutionAsync),
+                    Controller = "Controller"
+                };
+                string contextResultJson;
+                try
+                {
+                    // Serializing an arbitrary result can throw; the fallback text keeps the
+                    // failure from escaping the filter.
+                    contextResultJson = JsonSerializer.Serialize(context.Result, LogSerializationOptions);
+                }
+                catch
+                {
+                    contextResultJson = "[unserializable result]";
+                }
+                _logger.LogError(
+                    "[-- {Filter}.{Method}:{Controller} ---] : {ResultJson}",
+                    placeholderKey.Filter,
+                    placeholderKey.Method,
+                    placeholderKey.Controller,
+                    contextResultJson);
+
+                // Validation problems are tested first because that type derives from
+                // ProblemDetails and would otherwise match the next branch.
+                if (value is HttpValidationProblemDetails validationFailureOptions)
+                {
+                    context.Result = new ApiExceptionDetailResult(validationFailureOptions, statusCode);
+                }
+                else if (value is ProblemDetails problemDetails)
+                {
+                    context.Result = new ApiExceptionDetailResult(problemDetails, statusCode);
+                }
+                else if (value is Exception exceptionDetails)
+                {
+                    context.Result = new ApiExceptionDetailResult(exceptionDetails, statusCode);
+                }
+                else
+                {
+                    context.Result = new ApiExceptionDetailResult(value, statusCode);
+                }
+
+                await next();
+                return;
+            }
+
+            // Only 201 gets the created envelope; every other successful status is wrapped as a
+            // plain success.
+            context.Result = statusCode switch
+            {
+                // 201-response
+                201 => new ApiResourceCreatedResult(value ?? default, statusCode),
+                // 200-response
+                _ => new ApiSuccessResult(value ?? default, statusCode)
+            };
+
+            await next();
+        }
+    }
+}

@@ -1,0 +1,22 @@
+using RalraTra.Common.Paging;
+using RalraTra.Primitives.Types.Models;
+
+namespace RalraTra.Web.Rest.Responses
+{
+    /// <summary>
+    /// Envelope for one page of results; status is 200 unless a caller passes another code.
+    /// </summary>
+    public class ApiPagedSuccessResponse<T> : ApiSuccessResponse<PagedResult<T>>
+    {
+        public ApiPagedSuccessResponse(PagedResult<T> content = null) : base(content)
+        {
+            Content = content ?? null;
+            StatusCode = 200;
+        }
+        public ApiPagedSuccessResponse(PagedResult<T> content = null, int statusCode = 200) : base(content, statusCode)
+        {
+            Content = content ?? null;
+            StatusCode = statusCode;
+        }
+    }
+}

@@ -1,0 +1,42 @@
+namespace RalraTra.Web.Rest.Responses
+{
+    /// <summary>
+    /// Untyped success envelope used when the content type is only known at run time.
+    /// </summary>
+    public class ApiSuccessResponse : ApiResponse
+    {
+        public object Content { get; set; }
+
+        public ApiSuccessResponse(object content = null)
+        {
+            Content = content ?? null;
+            StatusCode = 200;
+        }
+
+        public ApiSuccessResponse(object content = null, int? statusCode = 200)
+        {
+            Content = content ?? null;
+            StatusCode = statusCode;
+        }
+    }
+
+    /// <summary>
+    /// Typed success envelope; the status is 200 unless a caller passes another code.
+    /// </summary>
+    public class ApiSuccessResponse<T> : ApiResponse
+    {
+        public T Content { get; set; }
+
+        public ApiSuccessResponse(T content)
+        {
+            Content = content;
+            StatusCode = 200;
+        }
+
+        public ApiSuccessResponse(T content, int? statusCode = 200)
+        {
+            Content = content;
+            StatusCode = statusCode;
+        }
+    }
+}
