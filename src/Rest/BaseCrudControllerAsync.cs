@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.Extensions.Options;
 using RalraTra.Common.Extensions;
 using RalraTra.Common.Paging;
-using RalraTra.EntityFramework.Extensions;
 using RalraTra.EntityFramework.Repository.Interfaces;
 using RalraTra.Primitives.Types.Interfaces;
 

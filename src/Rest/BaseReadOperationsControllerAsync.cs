@@ -9,16 +9,12 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using RalraTra.Common.AppConfigurations;
 using RalraTra.Common.Extensions;
-using RalraTra.Common.Media;
 using RalraTra.Common.Paging;
 using RalraTra.EntityFramework.Repository.Interfaces;
 using RalraTra.Primitives.Types.Interfaces;
-using RalraTra.Web.Rest.Constants;
-using RalraTra.Web.Rest.Extensions;
 using Microsoft.Extensions.Options;
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore.Query;
-using Utility.CommonHelpers;
 
 namespace RalraTra.Web.Rest {
     /// <summary>

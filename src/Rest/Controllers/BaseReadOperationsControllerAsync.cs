@@ -17,8 +17,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Linq;
 using System.Linq.Expressions;
-using RalraTra.Web.Helpers.Extensions;
-using RalraTra.Web.Cms.Interfaces;
 
 namespace RalraTra.Web.Rest.Controllers
 {

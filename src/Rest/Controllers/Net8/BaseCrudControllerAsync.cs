@@ -13,9 +13,7 @@ using RalraTra.Common.Extensions;
 using RalraTra.Common.Mapper;
 using RalraTra.Common.Paging;
 using RalraTra.EntityFramework.Repository.Net8.Interfaces;
-using RalraTra.Primitives.Types.Data;
 using RalraTra.Primitives.Types.Interfaces;
-using RalraTra.Primitives.Types.Interfaces.Service;
 using RalraTra.Web.S3Storage.Extensions;
 using RalraTra.Web.S3Storage.Interface;
 

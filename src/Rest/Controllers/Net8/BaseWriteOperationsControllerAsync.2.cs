@@ -8,13 +8,9 @@ using RalraTra.Common.AppConfigurations;
 using RalraTra.Common.Extensions;
 using RalraTra.Common.Mapper;
 using RalraTra.Common.Paging;
-using RalraTra.EntityFramework.Repository.Extensions;
-using RalraTra.EntityFramework.Repository.Interfaces;
 using RalraTra.EntityFramework.Repository.Net8.Interfaces;
-using RalraTra.Primitives.Fields;
-using RalraTra.Primitives.Options;
-using RalraTra.Primitives.Types;
 using RalraTra.Primitives.Types.Interfaces;
+using RalraTra.Web.Rest.Results;
 using RalraTra.Web.S3Storage.Extensions;
 using RalraTra.Web.S3Storage.Interface;
 
@@ -319,5 +315,10 @@ public abstract class BaseWriteOperationsControllerAsync<EntityType, ModelType, 
     protected internal object MapToModel(object model)
     {
         return model;
+    }
+
+    protected virtual Task<IActionResult> HandleExceptionAsync(Exception exception, CancellationToken cancellationToken = default)
+    {
+        return Task.FromResult<IActionResult>(new ApiExceptionDetailResult(exception));
     }
 }
