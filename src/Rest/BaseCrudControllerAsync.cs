@@ -27,8 +27,7 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
     {
         _service = (IRepositoryAsync<EntityType, ModelType, DBContextType>)typeof(IUnitOfWorkType).GetProperty(typeof(EntityType).Name + "Service")?.GetValue(_uow);
 
-        if (mediaSaveOptions is null)
-            new MediaSaveOptions();
+        MediaSaveOptions = mediaSaveOptions ?? new MediaSaveOptions();
     }
 
     #region Methods

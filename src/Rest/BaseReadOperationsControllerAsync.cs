@@ -32,8 +32,7 @@ namespace RalraTra.Web.Rest {
             // is null. If the property's type is not this repository interface, the cast throws.
             _service = (IRepositoryAsync<EntityType, ModelType, DBContextType>)typeof(IUnitOfWorkType).GetProperty(typeof(EntityType).Name + "Service")?.GetValue(_uow);
 
-            if (mediaSaveOptions == null)
-                new MediaSaveOptions();
+            MediaSaveOptions = mediaSaveOptions ?? new MediaSaveOptions();
         }
 
 

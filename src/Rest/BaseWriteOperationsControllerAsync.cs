@@ -38,14 +38,7 @@ where IUnitOfWorkType : class, IUnitOfWork<DBContextType>
                         .GetProperty(typeof(EntityType).Name + "Service")?
                         .GetValue(_uow);
 
-        if (mediaSaveOptions != null)
-        {
-
-        }
-        else
-        {
-            new MediaSaveOptions();
-        }
+        MediaSaveOptions = mediaSaveOptions ?? new MediaSaveOptions();
     }
 
     [HttpPost]

@@ -53,8 +53,7 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
       _service = (IRepositoryAsync<IdType, EntityType, ModelType, DBContextType>)typeof(IUnitOfWorkType)
          .GetProperty($"{typeof(EntityType).Name}Service")?.GetValue(_uow);
 
-      if (mediaSaveOptions == null)
-         new MediaSaveOptions();
+      MediaSaveOptions = mediaSaveOptions ?? new MediaSaveOptions();
    }
 
    [HttpGet]

@@ -42,7 +42,7 @@ namespace RalraTra.Web.Rest.Controllers
             // OrderService). If no such property exists, _service stays null and every endpoint
             // fails on first use rather than here.
             _service = (IRepositoryAsync<IdType, EntityType, ModelType, DBContextType>)typeof(IUnitOfWorkType).GetProperty(typeof(EntityType).Name + "Service")?.GetValue(_uow);
-            if (mediaSaveOptions is null) new MediaSaveOptions();
+            MediaSaveOptions = mediaSaveOptions ?? new MediaSaveOptions();
         }
 
         [HttpGet]

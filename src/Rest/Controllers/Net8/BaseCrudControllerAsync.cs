@@ -45,7 +45,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
                     typeof(IUnitOfWorkType)
                         .GetProperty(typeof(EntityType).Name + "Service")
                         ?.GetValue(_uow)!;
-            _ = mediaSaveOptions ?? new MediaSaveOptions();
+            MediaSaveOptions = mediaSaveOptions ?? new MediaSaveOptions();
         }
 
         [HttpGet]
@@ -81,6 +81,11 @@ namespace RalraTra.Web.Rest.Controllers.Net8
         {
             if (string.IsNullOrEmpty(id))
                 return BadRequest(id);
+
+            if (where == null && IsIEntity && IsSoftDeletable)
+                where = x => x != null && ((IEntity)x).Id == id && ((ISoftDeletable)x).IsDeleted == false;
+            else if (where == null && IsIEntity)
+                where = x => x != null && ((IEntity)x).Id == id;
 
             var item = await _service.GetSingleOrDefaultAsync(
                 where,

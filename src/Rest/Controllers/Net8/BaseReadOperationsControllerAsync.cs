@@ -68,7 +68,7 @@ public abstract class BaseReadOperationsControllerAsync<EntityType, ModelType, D
         _service = (IRepositoryAsync<EntityType, ModelType, DBContextType>)typeof(IUnitOfWorkType)
             .GetProperty(typeof(EntityType).Name + "Service")
             ?.GetValue(_uow);
-        if (mediaSaveOptions == null) mediaSaveOptions = new MediaSaveOptions();
+        MediaSaveOptions = mediaSaveOptions ?? new MediaSaveOptions();
     }
 
     /// <summary>
@@ -314,6 +314,7 @@ public abstract class BaseReadOperationsControllerAsync<EntityType, ModelType, D
     /// </summary>
     protected internal bool IsIEntity =>
         typeof(IEntity).IsAssignableFrom(typeof(EntityType)) ||
+        typeof(IEntity<Guid>).IsAssignableFrom(typeof(EntityType)) ||
         typeof(IEntity<int>).IsAssignableFrom(typeof(EntityType)) ||
         typeof(IEntity<long>).IsAssignableFrom(typeof(EntityType)) ||
         typeof(IEntity<double>).IsAssignableFrom(typeof(EntityType)) ||

@@ -30,7 +30,7 @@ public abstract class BaseWriteOperationsControllerAsync<EntityType, ModelType, 
             .GetProperty($"{typeof(EntityType).Name}Service")?
             .GetValue(_uow);
 
-        if (mediaSaveOptions is null) mediaSaveOptions = new MediaSaveOptions();
+        MediaSaveOptions = mediaSaveOptions ?? new MediaSaveOptions();
     }
 
     [HttpPost]
