@@ -29,7 +29,7 @@ public class ProductsController(EntityUnitOfWork uow, IProjectionMapper<string, 
 // 2
 [Route("api/crud/products")]
 public class CrudProductsController(ModelUnitOfWork uow, IMapper mapper, IOptions<PagingOptions> paging, IOptions<AppSettings> settings, IWebHostEnvironment env)
-    : Rest.BaseCrudControllerAsync<Product, ProductModel, CatalogContext, ModelUnitOfWork>(uow, mapper, paging, settings, env, Media.Image);
+    : Rest.BaseCrudControllerAsync<Product, ProductModel, CatalogContext, ModelUnitOfWork>(uow, mapper, paging, settings, env, Media.Images);
 
 // 3
 [Route("api/read/products")]
@@ -39,7 +39,7 @@ public class ReadProductsController(ModelUnitOfWork uow, IMapper mapper, IOption
 // 4
 [Route("api/write/products")]
 public class WriteProductsController(ModelUnitOfWork uow, IMapper mapper, IOptions<PagingOptions> paging, IOptions<AppSettings> settings, IWebHostEnvironment env)
-    : Rest.BaseWriteOperationsControllerAsync<Product, ProductModel, CatalogContext, ModelUnitOfWork>(uow, mapper, paging, settings, env, Media.Images);
+    : Rest.BaseWriteOperationsControllerAsync<Product, ProductModel, CatalogContext, ModelUnitOfWork>(uow, mapper, paging, settings, env, Media.Image);
 
 // 5
 [Route("api/keyed/suppliers")]
