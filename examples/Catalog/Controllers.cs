@@ -66,13 +66,10 @@ public class Net8ProductsController(ModelUnitOfWork uow, IProjectionMapper<strin
 public class Net8ReadSuppliersController(ModelUnitOfWork uow, IProjectionMapper<string, Supplier, SupplierModel> mapper, IOptions<PagingOptions> paging, IOptions<AppSettings> settings, IWebHostEnvironment env)
     : Net8.BaseReadOperationsControllerAsync<Supplier, SupplierModel, CatalogContext, ModelUnitOfWork>(uow, mapper, paging, settings, env);
 
-// 10: this base class takes no media options through its constructor; the caller sets them.
+// 10
 [Route("api/net8-keyed/suppliers")]
-public class Net8KeyedSuppliersController : Net8.BaseWriteOperationsControllerAsync<Guid, Supplier, SupplierModel, CatalogContext, KeyedUnitOfWork>
-{
-    public Net8KeyedSuppliersController(KeyedUnitOfWork uow, IProjectionMapper<string, Supplier, SupplierModel> mapper, IOptions<PagingOptions> paging, IOptions<AppSettings> settings, IWebHostEnvironment env, IS3StorageService s3)
-        : base(uow, mapper, paging, settings, env, null, s3) => MediaSaveOptions = Media.Logo;
-}
+public class Net8KeyedSuppliersController(KeyedUnitOfWork uow, IProjectionMapper<string, Supplier, SupplierModel> mapper, IOptions<PagingOptions> paging, IOptions<AppSettings> settings, IWebHostEnvironment env, IS3StorageService s3)
+    : Net8.BaseWriteOperationsControllerAsync<Guid, Supplier, SupplierModel, CatalogContext, KeyedUnitOfWork>(uow, mapper, paging, settings, env, Media.Logo, s3);
 
 // 11
 [Route("api/net8-write/products")]

@@ -42,7 +42,7 @@ services.AddSingleton<IAmazonS3>(sp =>
 });
 services.AddScoped<IS3StorageService, S3StorageService>();
 
-services.AddAuthentication(SignInHandler.Scheme).AddScheme<AuthenticationSchemeOptions, SignInHandler>(SignInHandler.Scheme, null);
+services.AddAuthentication(SignInHandler.SchemeName).AddScheme<AuthenticationSchemeOptions, SignInHandler>(SignInHandler.SchemeName, null);
 services.AddControllersWithViews(options =>
 {
     options.Conventions.Add(new ApiFilters());

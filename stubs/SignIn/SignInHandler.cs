@@ -14,7 +14,7 @@ namespace RalraTra.Stubs.SignIn;
 public class SignInHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder, IConfiguration configuration)
     : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
 {
-    public const string Scheme = "SignIn";
+    public const string SchemeName = "SignIn";
 
     protected override Task<AuthenticateResult> HandleAuthenticateAsync()
     {
@@ -25,7 +25,7 @@ public class SignInHandler(IOptionsMonitor<AuthenticationSchemeOptions> options,
         foreach (var permission in (configuration["SignIn:Permissions"] ?? string.Empty).Split([' ', ','], StringSplitOptions.RemoveEmptyEntries))
             claims.Add(new Claim("permission", permission));
 
-        var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, Scheme));
-        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, Scheme)));
+        var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, SchemeName));
+        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(principal, SchemeName)));
     }
 }

@@ -66,5 +66,10 @@ public class FilterTests(CatalogApp app) : IClassFixture<CatalogApp>
         Assert.Equal(HttpStatusCode.InternalServerError, generic.Status);
         Assert.Equal("Please report this issue to our dev team", generic.Body.GetProperty("message").GetString());
         Assert.False(generic.Body.TryGetProperty("stackTrace", out _));
+
+        var handled = (await production.Client().Put("api/net8-write/products", ("Name", "x"))).Body.GetProperty("errors");
+        Assert.Equal(500, handled.GetProperty("statusCode").GetInt32());
+        Assert.Equal("Please report this issue to our dev team", handled.GetProperty("message").GetString());
+        Assert.False(handled.TryGetProperty("stackTrace", out _));
     }
 }

@@ -3,6 +3,7 @@ using System.Linq.Expressions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using RalraTra.Common.AppConfigurations;
 using RalraTra.Common.Extensions;
@@ -319,6 +320,10 @@ public abstract class BaseWriteOperationsControllerAsync<EntityType, ModelType, 
 
     protected virtual Task<IActionResult> HandleExceptionAsync(Exception exception, CancellationToken cancellationToken = default)
     {
-        return Task.FromResult<IActionResult>(new ApiExceptionDetailResult(exception));
+        // Full detail outside production only, as in ApiExceptionFilter; with no environment, as in production.
+        IActionResult result = _env != null && !_env.IsProduction()
+            ? new ApiExceptionDetailResult(exception)
+            : new ApiExceptionResult("Please report this issue to our dev team");
+        return Task.FromResult(result);
     }
 }

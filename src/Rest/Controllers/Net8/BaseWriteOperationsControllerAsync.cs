@@ -22,6 +22,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
         protected readonly IRepositoryAsync<IdType, EntityType, ModelType, DBContextType> _service = (IRepositoryAsync<IdType, EntityType, ModelType, DBContextType>)typeof(IUnitOfWorkType).GetProperty($"{typeof(EntityType).Name}Service")?.GetValue(uow);
         protected readonly IProjectionMapper<string, EntityType, ModelType> _mapper = mapper;
         protected readonly IS3StorageService _s3StorageService = s3StorageService;
+        public new MediaSaveOptions MediaSaveOptions { get; set; } = mediaSaveOptions;
 
         [HttpPost]
         public virtual async Task<IActionResult> Post(ModelType model, CancellationToken cancellationToken = default)
