@@ -65,7 +65,7 @@ namespace RalraTra.Web.MVC
                 // the web root.
                 ContentOrWebRootPath = _appSettings?.
                     VirtualDirectory?.IsEnabled == true
-                            ? Path.Combine(_env.ContentRootPath, "..\\" + _appSettings?.
+                            ? Path.Combine(_env.ContentRootPath, ".." + Path.DirectorySeparatorChar + _appSettings?.
                                 VirtualDirectory?.Name) : _env.WebRootPath;
             } 
             
@@ -192,8 +192,12 @@ namespace RalraTra.Web.MVC
                     }
 
                     var entity = await _service.GetByIdAsync(id);
-                     
-                    entity = _mapper.ToEntity(vm);
+                    if (entity == null) return NotFound(id);
+
+                    // The form carries no creation audit info: the stored record's is kept.
+                    SetPropertyValueIfExists(m, "CreatedBy", typeof(TEntity).GetProperty("CreatedBy")?.GetValue(entity));
+                    SetPropertyValueIfExists(m, "CreatedDate", typeof(TEntity).GetProperty("CreatedDate")?.GetValue(entity));
+                    entity = m;
 
                     // try update audit info ( fields MUST BE EXISTS )
                     SetPropertyValueIfExists(entity, "UpdatedBy", HttpContext?.User?.Identity?.GetUserId() ?? "System");

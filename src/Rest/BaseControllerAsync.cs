@@ -79,7 +79,7 @@ namespace RalraTra.Web.Rest
             if (_appSettings != null && _env != null)
             {
                 //if virtual directory is enabled, then we'll use the those directories as the web root
-                ContentOrWebRootPath = (_appSettings.VirtualDirectory?.IsEnabled ?? false) ? Path.Combine(_env.ContentRootPath, "..\\" + _appSettings.VirtualDirectory?.Name) : _env.WebRootPath;
+                ContentOrWebRootPath = (_appSettings.VirtualDirectory?.IsEnabled ?? false) ? Path.Combine(_env.ContentRootPath, ".." + Path.DirectorySeparatorChar + _appSettings.VirtualDirectory?.Name) : _env.WebRootPath;
             }
         }
         #endregion

@@ -170,7 +170,9 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
                 this.SetPropertyValueIfExists(x, propertyName, files.SaveFilesGetServerPaths(folderPath, webRootPath));
             else
             {
-                var existingPath = this.GetPropertyValueIfExists<ModelType, string>(model, propertyName);
+                // The old file is the one stored on the record, not one the client names.
+                var stored = await _service.GetByIdAsync(this.GetPropertyValueIfExists<EntityType, object>(x, nameof(IEntity.Id))?.ToString());
+                var existingPath = stored == null ? null : this.GetPropertyValueIfExists<ModelType, string>(stored, propertyName);
 
                 if (!string.IsNullOrEmpty(existingPath))
                 {

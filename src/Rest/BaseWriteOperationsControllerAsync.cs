@@ -142,7 +142,9 @@ where IUnitOfWorkType : class, IUnitOfWork<DBContextType>
             }
             else
             {
-                var urlProp = GetPropertyValueIfExists<ModelType, string>(model, propName);
+                // The old file is the one stored on the record, not one the client names.
+                var stored = await _service.GetByIdAsync(GetPropertyValueIfExists<EntityType, object>(entity, nameof(IEntity.Id))?.ToString());
+                var urlProp = stored == null ? null : GetPropertyValueIfExists<ModelType, string>(stored, propName);
                 
                 if (!string.IsNullOrEmpty(urlProp)) {
                     var existingPath = Request.CheckAndGetDynamicUri(urlProp, dynamicUri);

@@ -29,7 +29,10 @@ public class MvcFamilyTests(CatalogApp app) : IClassFixture<CatalogApp>
         list = await client.GetStringAsync("/Products");
         Assert.Contains("Successfully Updated", list);
         Assert.Contains(name + "-2", list);
-        Assert.Equal("catalog-admin", (await client.Get($"api/v2/products/{id}"))["updatedBy"]);
+        var stored = await client.Get($"api/v2/products/{id}");
+        Assert.Equal(("catalog-admin", "catalog-admin"), (stored["createdBy"], stored["updatedBy"]));
+        var unknown = await client.PostAsync("/Products/CreateOrUpdate/no-such-id", Form(("Id", "no-such-id"), ("Name", name), ("Price", "1")));
+        Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
 
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync($"/Products/Delete/{id}", null)).StatusCode);
         Assert.DoesNotContain(name, await client.GetStringAsync("/Products"));

@@ -1,4 +1,10 @@
+using System.Linq.Expressions;
 using System.Net;
+using Catalog;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.DependencyInjection;
+using RalraTra.Common.Mapper;
+using Net8 = RalraTra.Web.Rest.Controllers.Net8;
 using static RalraTra.Web.Tests.Api;
 
 namespace RalraTra.Web.Tests;
@@ -40,6 +46,36 @@ public class RulesTests(CatalogApp app) : IClassFixture<CatalogApp>
         Assert.Equal(HttpStatusCode.NotFound, (await _client.Get($"api/net8-read/suppliers/{supplier}")).Status);
     }
 
+    private class Net8ReadProducts(ModelUnitOfWork uow, IProjectionMapper<string, Product, ProductModel> mapper)
+        : Net8.BaseReadOperationsControllerAsync<Product, ProductModel, CatalogContext, ModelUnitOfWork>(uow, mapper);
+
+    [Fact]
+    public async Task The_Net8_read_id_lookup_serves_a_string_key_too()
+    {
+        var id = (await _client.Post("api/crud/products", ("Name", Unique("string-key"))))["id"];
+        await _client.Post("api/crud/products", ("Name", Unique("string-key")));
+
+        using var scope = app.Services.CreateScope();
+        var controller = new Net8ReadProducts(scope.ServiceProvider.GetRequiredService<ModelUnitOfWork>(), new ProductMapper());
+        var found = Assert.IsType<OkObjectResult>(await controller.Get(id));
+        Assert.Equal(id, Assert.IsType<ProductModel>(found.Value).Id);
+    }
+
+    [Fact]
+    public async Task A_where_filter_holds_for_the_id_lookup_too()
+    {
+        using var filtered = new CatalogApp { TestServices = services => services.AddSingleton<Expression<Func<Supplier, bool>>>(s => !s.Name.StartsWith("hidden")) };
+        var client = filtered.Client();
+        var hidden = (await client.Post("api/keyed/suppliers", ("Name", Unique("hidden"))))["id"];
+        var shown = (await client.Post("api/keyed/suppliers", ("Name", Unique("shown"))))["id"];
+
+        foreach (var family in new[] { "keyed", "keyed-read" })
+        {
+            Assert.Equal(HttpStatusCode.NotFound, (await client.Get($"api/{family}/suppliers/{hidden}")).Status);
+            Assert.Equal(HttpStatusCode.OK, (await client.Get($"api/{family}/suppliers/{shown}")).Status);
+        }
+    }
+
     [Theory]
     [InlineData("GET", "api/crud/products/%20", 400)]
     [InlineData("GET", "api/read/products/%20", 400)]
@@ -74,12 +110,13 @@ public class RulesTests(CatalogApp app) : IClassFixture<CatalogApp>
         File.WriteAllText(outsideRoot, "keep");
         File.WriteAllText(outsideFolder, "keep");
 
+        // An update without a file stores the client's path as it is; the next one with a file finds it.
         var supplier = (await client.Post("api/keyed/suppliers", ("Name", Unique("paths"))))["id"];
-        var keyed = await client.Send(HttpMethod.Put, "api/keyed/suppliers",
-            Multipart([("Id", supplier), ("Name", "x"), ("LogoUrl", "/../" + Path.GetFileName(outsideRoot))], "logo.png"));
+        await client.Put("api/keyed/suppliers", ("Id", supplier), ("Name", "x"), ("LogoUrl", "/../" + Path.GetFileName(outsideRoot)));
+        var keyed = await client.Send(HttpMethod.Put, "api/keyed/suppliers", Multipart([("Id", supplier), ("Name", "x")], "logo.png"));
         var product = (await client.Post("api/write/products", ("Name", Unique("paths"))))["id"];
-        var write = await client.Send(HttpMethod.Put, "api/write/products",
-            Multipart([("Id", product), ("Name", "x"), ("ImageUrl", "/other/kept.txt")], "image.png"));
+        await client.Put("api/write/products", ("Id", product), ("Name", "x"), ("ImageUrl", "/other/kept.txt"));
+        var write = await client.Send(HttpMethod.Put, "api/write/products", Multipart([("Id", product), ("Name", "x")], "image.png"));
 
         Assert.True(File.Exists(local.WebRoot + keyed["logoUrl"]));
         Assert.True(File.Exists(local.WebRoot + write["imageUrl"]));

@@ -2,6 +2,7 @@ using System.Net;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace RalraTra.Web.Tests;
 
@@ -10,12 +11,16 @@ public class CatalogApp : WebApplicationFactory<Program>
 {
     public (string Key, string Value)[] Settings { get; init; } = [];
 
+    /// <summary>Services a caller registers beside the example's, such as a where filter.</summary>
+    public Action<IServiceCollection> TestServices { get; init; } = _ => { };
+
     public string WebRoot { get; } = Directory.CreateTempSubdirectory("catalog-web-").FullName;
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseWebRoot(WebRoot);
         foreach (var (key, value) in Settings) builder.UseSetting(key, value);
+        builder.ConfigureServices(TestServices);
     }
 
     public HttpClient Client() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });

@@ -63,10 +63,9 @@ namespace RalraTra.Web.Rest.Controllers
             if(_appSettings != null && _env != null)
             {
                 // With a virtual directory enabled, the path is a sibling of the content root, for
-                // example "..\\media" next to the app; otherwise it is the web root. The backslash
-                // separator is hard-coded.
+                // example "../media" next to the app; otherwise it is the web root.
                 ContentOrWebRootPath = _appSettings.VirtualDirectory?.IsEnabled ?? false ?
-                    Path.Combine(_env.ContentRootPath, "..\\" + _appSettings.VirtualDirectory?.Name) :
+                    Path.Combine(_env.ContentRootPath, ".." + Path.DirectorySeparatorChar + _appSettings.VirtualDirectory?.Name) :
                     _env.WebRootPath;  
 
                 // S3 options are built only when enabled; missing values become empty strings, so

@@ -82,7 +82,12 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
       if (id == null || id.Equals(default(IdType)))
          return BadRequest(id);
 
-      var result = await _service.GetByIdAsync(id, include, cancellationToken: cancellationToken);
+      // A where filter given must hold too, so it is joined to the id match.
+      var result = where == null
+         ? await _service.GetByIdAsync(id, include, cancellationToken: cancellationToken)
+         : (await _service.GetAsync(include, Expression.Lambda<Func<EntityType, bool>>(Expression.AndAlso(where.Body,
+            Expression.Equal(Expression.Property(where.Parameters[0], nameof(IEntity.Id)), Expression.Constant(id, typeof(IdType)))), where.Parameters),
+            cancellationToken: cancellationToken)).FirstOrDefault();
 
       if (result == null)
          return NotFound(id);
@@ -288,10 +293,11 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
       }
       else
       {
-         // For a single file, the key already stored on the model is deleted from S3 before the
-         // new upload, so the record never keeps pointing at a replaced object. If the upload then
-         // fails, the old object is already gone.
-         string fileUriString = GetPropertyValueIfExists<ModelType, string>(model, filePropertyName);
+         // For a single file, the key stored on the record itself (not the one the client sent) is
+         // deleted from S3 before the new upload, so the record never keeps pointing at a replaced
+         // object. If the upload then fails, the old object is already gone.
+         var stored = await _service.GetByIdAsync(GetPropertyValueIfExists<EntityType, IdType>(entity, nameof(IEntity.Id)), cancellationToken: cancellationToken);
+         string fileUriString = stored == null ? null : GetPropertyValueIfExists<ModelType, string>(stored, filePropertyName);
 
          if (!string.IsNullOrEmpty(fileUriString))
          {
@@ -391,7 +397,8 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
       }
       else
       {
-         string filePath = GetPropertyValueIfExists<ModelType, string>(model, filePropertyName);
+         var stored = await _service.GetByIdAsync(GetPropertyValueIfExists<EntityType, IdType>(entity, nameof(IEntity.Id)), cancellationToken: cancellationToken);
+         string filePath = stored == null ? null : GetPropertyValueIfExists<ModelType, string>(stored, filePropertyName);
 
          if (!string.IsNullOrEmpty(filePath))
          {
@@ -399,9 +406,9 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
             // and deleted.
             string relativeFilePath = Request.CheckAndGetDynamicUri(filePath, virtualDirectory);
 
-            // The stored path comes from the client's model, so the old file is deleted only when
-            // the resolved path stays inside the content or web root; a value such as "../x" is
-            // skipped and the new file is still saved.
+            // The record's path was saved from a client's model, so the old file is deleted only
+            // when the resolved path stays inside the content or web root; a value such as "../x"
+            // is skipped and the new file is still saved.
             if (IsWithinBasePath(contentRootPathString, relativeFilePath))
             {
                await files.DeleteFileFromServerAsync(

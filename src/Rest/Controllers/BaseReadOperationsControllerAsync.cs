@@ -73,7 +73,12 @@ namespace RalraTra.Web.Rest.Controllers
             }
 
             // Await the EntityType item
-            ModelType item = await _service.GetByIdAsync(id, include, false, false, cancellationToken);
+            // A where filter given must hold too, so it is joined to the id match.
+            ModelType item = where == null
+                ? await _service.GetByIdAsync(id, include, false, false, cancellationToken)
+                : (await _service.GetAsync(include, Expression.Lambda<Func<EntityType, bool>>(Expression.AndAlso(where.Body,
+                    Expression.Equal(Expression.Property(where.Parameters[0], nameof(IEntity.Id)), Expression.Constant(id, typeof(IdType)))), where.Parameters),
+                    cancellationToken: cancellationToken)).FirstOrDefault();
 
             if (item is null)
             {

@@ -99,7 +99,7 @@ where TIUnitOfWork : class, IUnitOfWork<TDBContext>
         {
             if (_appSettings.VirtualDirectory?.IsEnabled == true)
             {
-                ContentOrWebRootPath = Path.Combine(_env.ContentRootPath, $"..\\{_appSettings.VirtualDirectory?.Name}");
+                ContentOrWebRootPath = Path.Combine(_env.ContentRootPath, $"..{Path.DirectorySeparatorChar}{_appSettings.VirtualDirectory?.Name}");
             }
             else
             {
@@ -133,7 +133,7 @@ where TIUnitOfWork : class, IUnitOfWork<TDBContext>
     {
         var data = await _service.GetAsync();
         
-        return Ok(data);
+        return Ok(MapToList(data.Cast<TEntity>()));
     }
 
     [HttpGet("[action]")]
@@ -240,7 +240,7 @@ where TIUnitOfWork : class, IUnitOfWork<TDBContext>
         if (model == null)
             return new PagedResult<object>();
 
-        var itemsToTransform = model.Items?.Select(x => _mapper.Map<object>(x)) ?? Enumerable.Empty<object>();
+        var itemsToTransform = model.Items?.Select(x => x is TEntity entity ? MapToModel(entity) : _mapper.Map<object>(x)) ?? Enumerable.Empty<object>();
 
         var pagedResult = new PagedResult<object>()
         {

@@ -291,7 +291,9 @@ namespace RalraTra.Web.Rest.Controllers.Net8
                 );
             else
             {
-                var oldFileUrl = GetPropertyValueIfExists<ModelType, string>(model, filePropertyName);
+                // The old file is the one stored on the record, not one the client names.
+                var stored = await _service.GetByIdAsync(GetPropertyValueIfExists<EntityType, object>(entity, nameof(IEntity.Id))?.ToString(), cancellationToken: cancellationToken);
+                var oldFileUrl = stored == null ? null : GetPropertyValueIfExists<ModelType, string>(stored, filePropertyName);
                 if (!string.IsNullOrEmpty(oldFileUrl))
                     await files.DeleteFileFromS3Storage(s3StorageService!, oldFileUrl, cancellationToken);
 
@@ -373,7 +375,9 @@ namespace RalraTra.Web.Rest.Controllers.Net8
                 );
             else
             {
-                var oldFileUrl = GetPropertyValueIfExists<ModelType, string>(model, filePropertyName);
+                // The old file is the one stored on the record, not one the client names.
+                var stored = await _service.GetByIdAsync(GetPropertyValueIfExists<EntityType, object>(entity, nameof(IEntity.Id))?.ToString(), cancellationToken: cancellationToken);
+                var oldFileUrl = stored == null ? null : GetPropertyValueIfExists<ModelType, string>(stored, filePropertyName);
                 if (!string.IsNullOrEmpty(oldFileUrl))
                     await files.DeleteFileFromServerAsync(
                         Request.CheckAndGetDynamicUri(oldFileUrl, virtualDirectoryName),

@@ -128,10 +128,10 @@ public abstract class BaseReadOperationsControllerAsync<EntityType, ModelType, D
             // exclude the deleted entity from the query result.
             if (IsIEntity && IsSoftDeletable)
             {
-                // Builds `x => (object)x != null && ((IEntity<Guid>)x).Id.ToString() == id &&
-                // x.IsDeleted == false`. The id is read as a member of a constant object rather
-                // than embedded as a literal, so Entity Framework sends it as a query parameter
-                // and can reuse the query plan across ids.
+                // Builds `x => (object)x != null && x.Id.ToString() == id && x.IsDeleted == false`
+                // on the entity's own Id, whatever its key type. The id is read as a member of a
+                // constant object rather than embedded as a literal, so Entity Framework sends it
+                // as a query parameter and can reuse the query plan across ids.
                 var x = Expression.Parameter(typeof(EntityType), "x");
 
                 where = Expression.Lambda<Func<EntityType, bool>>(
@@ -143,10 +143,7 @@ public abstract class BaseReadOperationsControllerAsync<EntityType, ModelType, D
                                 ),
                                 Expression.Equal(
                                     Expression.Call(
-                                        Expression.Property(
-                                            Expression.Convert(x, typeof(IEntity<Guid>)),
-                                            nameof(IEntity<Guid>.Id)
-                                        ),
+                                        Expression.Property(x, nameof(IEntity.Id)),
                                         nameof(ToString),
                                         Type.EmptyTypes
                                     ),
@@ -181,10 +178,7 @@ public abstract class BaseReadOperationsControllerAsync<EntityType, ModelType, D
                             ),
                             Expression.Equal(
                                 Expression.Call(
-                                    Expression.Property(
-                                        Expression.Convert(x, typeof(IEntity<Guid>)),
-                                        nameof(IEntity<Guid>.Id)
-                                    ),
+                                    Expression.Property(x, nameof(IEntity.Id)),
                                     nameof(ToString),
                                     Type.EmptyTypes
                                 ),

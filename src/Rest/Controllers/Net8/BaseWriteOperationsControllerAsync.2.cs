@@ -185,7 +185,9 @@ public abstract class BaseWriteOperationsControllerAsync<EntityType, ModelType, 
         }
         else
         {
-            var existingServerPath = GetPropertyValueIfExists<ModelType, string>(model, filePropertyName);
+            // The old file is the one stored on the record, not one the client names.
+            var stored = await _service.GetByIdAsync(GetPropertyValueIfExists<EntityType, object>(entity, nameof(IEntity.Id))?.ToString(), cancellationToken: cancellationToken);
+            var existingServerPath = stored == null ? null : GetPropertyValueIfExists<ModelType, string>(stored, filePropertyName);
 
             if (!string.IsNullOrEmpty(existingServerPath))
             {
@@ -248,7 +250,9 @@ public abstract class BaseWriteOperationsControllerAsync<EntityType, ModelType, 
         }
         else
         {
-            var existingServerPath = GetPropertyValueIfExists<ModelType, string>(model, filePropertyName);
+            // The old file is the one stored on the record, not one the client names.
+            var stored = await _service.GetByIdAsync(GetPropertyValueIfExists<EntityType, object>(entity, nameof(IEntity.Id))?.ToString(), cancellationToken: cancellationToken);
+            var existingServerPath = stored == null ? null : GetPropertyValueIfExists<ModelType, string>(stored, filePropertyName);
 
             if (!string.IsNullOrEmpty(existingServerPath))
             {

@@ -168,7 +168,9 @@ namespace RalraTra.Web.Rest.Controllers.Net8
             }
             else
             {
-                string oldFilePath = this.GetPropertyValueIfExists<ModelType, string>(model, filePropertyName);
+                // The old file is the one stored on the record, not one the client names.
+                var stored = await _service.GetByIdAsync(this.GetPropertyValueIfExists<EntityType, IdType>(entity, nameof(IEntity.Id)), cancellationToken: cancellationToken);
+                string oldFilePath = stored == null ? null : this.GetPropertyValueIfExists<ModelType, string>(stored, filePropertyName);
 
                 if (!string.IsNullOrEmpty(oldFilePath))
                 {
@@ -231,7 +233,9 @@ namespace RalraTra.Web.Rest.Controllers.Net8
             }
             else
             {
-                string oldFilePath = this.GetPropertyValueIfExists<ModelType, string>(model, filePropertyName);
+                // The old file is the one stored on the record, not one the client names.
+                var stored = await _service.GetByIdAsync(this.GetPropertyValueIfExists<EntityType, IdType>(entity, nameof(IEntity.Id)), cancellationToken: cancellationToken);
+                string oldFilePath = stored == null ? null : this.GetPropertyValueIfExists<ModelType, string>(stored, filePropertyName);
 
                 if (!string.IsNullOrEmpty(oldFilePath))
                 {
