@@ -50,6 +50,19 @@ public class FilterTests(CatalogApp app) : IClassFixture<CatalogApp>
         Assert.Equal("no entry", Assert.IsType<ApiExceptionResponse>(unauthorized.Value).Message);
         Assert.Equal(503, Answer(new HttpRequestException("down", null, HttpStatusCode.ServiceUnavailable)).StatusCode);
         Assert.Equal(413, Answer(new BadHttpRequestException("too big", 413)).StatusCode);
+        Assert.Equal(500, Answer(new HttpRequestException("refused")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Files_and_redirects_pass_the_response_filter_as_they_are()
+    {
+        var filter = new ApiResponseFilter(NullLogger<ApiResponseFilter>.Instance);
+        foreach (var result in new IActionResult[] { new FileContentResult([1, 2], "image/png"), new RedirectResult("/elsewhere") })
+        {
+            var context = new ResultExecutingContext(new ActionContext(new DefaultHttpContext(), new RouteData(), new ActionDescriptor()), [], result, null);
+            await filter.OnResultExecutionAsync(context, () => Task.FromResult<ResultExecutedContext>(null));
+            Assert.Same(result, context.Result);
+        }
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Http;
 using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
@@ -38,8 +39,8 @@ namespace RalraTra.Web.Rest.Filters
             }
 			else if(context.Exception is HttpRequestException httpRequestEx)
             {
-				// A null status becomes 0, so the reply carries status code 0.
-				result = new ApiExceptionResult(httpRequestEx.Message, (int)httpRequestEx.StatusCode.GetValueOrDefault());
+				// A call that failed before any response has no status: it answers 500.
+				result = new ApiExceptionResult(httpRequestEx.Message, (int)httpRequestEx.StatusCode.GetValueOrDefault(HttpStatusCode.InternalServerError));
 			}
 			else if (context.Exception is BadHttpRequestException badRequestEx)
 			{

@@ -10,8 +10,8 @@ using RalraTra.Web.Rest.Results;
 namespace RalraTra.Web.Rest.Filters
 {
     /// <summary>
-    /// Wraps every controller result in the uniform envelope; failures and empty results become
-    /// error-detail results.
+    /// Wraps object and status-code results in the uniform envelope; failures and empty results
+    /// become error-detail results.
     /// </summary>
     public class ApiResponseFilter : IAsyncResultFilter
     {
@@ -38,6 +38,14 @@ namespace RalraTra.Web.Rest.Filters
                 },
                 _ => null
             };
+
+            // Files, content, redirects, JSON and views carry their own body and status, so they
+            // pass through as they are.
+            if (result == null && context.Result is not EmptyResult)
+            {
+                await next();
+                return;
+            }
 
             var value = result?.Value;
             // A result without an explicit status counts as 200.

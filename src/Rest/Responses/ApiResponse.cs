@@ -10,14 +10,15 @@ namespace RalraTra.Web.Rest.Responses
         /// </summary>
         public ApiResponse()
         {
+            var now = DateTime.Now;
             TimeStamp = new DateTime(
-                DateTime.Now.Year,
-                DateTime.Now.Month,
-                DateTime.Now.Day,
-                DateTime.Now.Hour,
-                DateTime.Now.Minute,
-                DateTime.Now.Second,
-                DateTime.Now.Millisecond
+                now.Year,
+                now.Month,
+                now.Day,
+                now.Hour,
+                now.Minute,
+                now.Second,
+                now.Millisecond
             );
         }
 

@@ -15,6 +15,7 @@ public class ApiExceptionResult : ObjectResult
 	public ApiExceptionResult(string message, int statusCode)
 		: base(value: null)
 	{
+		Message = message;
 		StatusCode = statusCode;
 		Value = new ApiExceptionResponse(message, statusCode);
 	}
