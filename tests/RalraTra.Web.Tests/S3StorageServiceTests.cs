@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using Amazon.S3;
+using Amazon.S3.Model;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
@@ -20,8 +21,6 @@ public class S3StorageServiceTests(CatalogApp app) : IClassFixture<CatalogApp>
 
     private static IFormFile File(string name, byte[] data) =>
         new FormFile(new MemoryStream(data), 0, data.Length, "file", name) { Headers = new HeaderDictionary(), ContentType = "text/plain" };
-
-    private static string ETag(byte[] part) => $"\"{Convert.ToHexString(MD5.HashData(part)).ToLowerInvariant()}\"";
 
     private class Progress : IUploadProgress
     {
@@ -45,7 +44,7 @@ public class S3StorageServiceTests(CatalogApp app) : IClassFixture<CatalogApp>
         var s3 = Service(_options.Bucket);
         var folder = Api.Unique("docs");
         var text = Encoding.UTF8.GetBytes("hello");
-        var key = await s3.UploadFileAsync(File("a.txt", text), folder, CancellationToken.None);
+        var key = await s3.UploadFileAsync(File("a.txt", text), folder);
         Assert.Matches($"^{folder}/[0-9a-f-]{{36}}_a.txt$", key);
 
         var progress = new Progress();
@@ -75,6 +74,19 @@ public class S3StorageServiceTests(CatalogApp app) : IClassFixture<CatalogApp>
     }
 
     [Fact]
+    public async Task Lists_every_object_past_the_first_page_of_a_thousand()
+    {
+        var folder = Api.Unique("many");
+        var client = app.Services.GetRequiredService<IAmazonS3>();
+        await Parallel.ForEachAsync(Enumerable.Range(0, 1001), async (i, cancellationToken) =>
+            await client.PutObjectAsync(new PutObjectRequest { BucketName = _options.Bucket, Key = $"{folder}/{i}", ContentBody = "x" }, cancellationToken));
+
+        var s3 = Service(_options.Bucket);
+        Assert.Equal(1001, (await s3.ListFilesAsync(folder)).Distinct().Count());
+        Assert.Equal(1001, (await s3.ListFilesDetailedAsync(folder)).Count());
+    }
+
+    [Fact]
     public async Task Signs_urls_for_reading_and_writing_and_forms_public_urls()
     {
         var s3 = Service(_options.Bucket);
@@ -100,9 +112,9 @@ public class S3StorageServiceTests(CatalogApp app) : IClassFixture<CatalogApp>
         var last = RandomNumberGenerator.GetBytes(1000);
 
         var upload = await s3.InitiateMultipartUploadAsync(key);
-        await s3.UploadPartAsync(key, upload, 1, new MemoryStream(first));
-        await s3.UploadPartAsync(key, upload, 2, new MemoryStream(last));
-        await s3.CompleteMultipartUploadAsync(key, upload, [ETag(first), ETag(last)]);
+        var firstETag = await s3.UploadPartAsync(key, upload, 1, new MemoryStream(first));
+        var lastETag = await s3.UploadPartAsync(key, upload, 2, new MemoryStream(last));
+        await s3.CompleteMultipartUploadAsync(key, upload, [firstETag, lastETag]);
         Assert.Equal(first.Length + last.Length, await s3.GetFileSizeAsync(key));
 
         var aborted = await s3.InitiateMultipartUploadAsync(key + "-aborted");

@@ -34,7 +34,7 @@ namespace RalraTra.Web.S3Storage.Implementation
         }
 
         /// <inheritdoc />
-        public Task<string> UploadFileAsync(IFormFile file, string folderName, IUploadProgress? progress = null, CancellationToken cancellationToken = default)
+        public Task<string> UploadFileAsync(IFormFile file, string folderName, IUploadProgress? progress, CancellationToken cancellationToken = default)
         {
             return UploadInternalAsync(file, folderName, progress, cancellationToken);
         }
@@ -223,34 +223,50 @@ namespace RalraTra.Web.S3Storage.Implementation
         /// <inheritdoc />
         public async Task<IEnumerable<string>> ListFilesAsync(string prefix, CancellationToken cancellationToken = default)
         {
-            var response = await _s3Client.ListObjectsV2Async(
-	            new ListObjectsV2Request
-	            {
-		            BucketName = GetBucket(),
-		            Prefix = prefix
-	            },
-	            cancellationToken);
+            var request = new ListObjectsV2Request
+            {
+                BucketName = GetBucket(),
+                Prefix = prefix
+            };
+            var keys = new List<string>();
+            ListObjectsV2Response response;
 
-            return response.S3Objects.Select(x => x.Key);
+            // A page holds at most 1,000 objects; the continuation token leads to the next one.
+            do
+            {
+                response = await _s3Client.ListObjectsV2Async(request, cancellationToken);
+                keys.AddRange(response.S3Objects.Select(x => x.Key));
+                request.ContinuationToken = response.NextContinuationToken;
+            } while (response.IsTruncated == true);
+
+            return keys;
         }
 
         /// <inheritdoc />
         public async Task<IEnumerable<S3ObjectInfo>> ListFilesDetailedAsync(string prefix, CancellationToken cancellationToken = default)
         {
-            var response = await _s3Client.ListObjectsV2Async(
-	            new ListObjectsV2Request
-	            {
-		            BucketName = GetBucket(),
-		            Prefix = prefix
-	            },
-	            cancellationToken);
-
-            return response.S3Objects.Select(x => new S3ObjectInfo
+            var request = new ListObjectsV2Request
             {
-                Key = x.Key,
-                Size = x.Size,
-                LastModified = x.LastModified
-            });
+                BucketName = GetBucket(),
+                Prefix = prefix
+            };
+            var objects = new List<S3ObjectInfo>();
+            ListObjectsV2Response response;
+
+            // A page holds at most 1,000 objects; the continuation token leads to the next one.
+            do
+            {
+                response = await _s3Client.ListObjectsV2Async(request, cancellationToken);
+                objects.AddRange(response.S3Objects.Select(x => new S3ObjectInfo
+                {
+                    Key = x.Key,
+                    Size = x.Size,
+                    LastModified = x.LastModified
+                }));
+                request.ContinuationToken = response.NextContinuationToken;
+            } while (response.IsTruncated == true);
+
+            return objects;
         }
 
         /// <inheritdoc />
@@ -268,9 +284,9 @@ namespace RalraTra.Web.S3Storage.Implementation
         }
 
         /// <inheritdoc />
-        public async Task UploadPartAsync(string key, string uploadId, int partNumber, Stream partStream, CancellationToken cancellationToken = default)
+        public async Task<string> UploadPartAsync(string key, string uploadId, int partNumber, Stream partStream, CancellationToken cancellationToken = default)
         {
-            await _s3Client.UploadPartAsync(
+            var response = await _s3Client.UploadPartAsync(
 	            new UploadPartRequest
 	            {
 		            BucketName = GetBucket(),
@@ -280,6 +296,8 @@ namespace RalraTra.Web.S3Storage.Implementation
 		            InputStream = partStream
 	            },
 	            cancellationToken);
+
+            return response.ETag;
         }
 
         /// <inheritdoc />

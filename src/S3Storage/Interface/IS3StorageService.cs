@@ -22,10 +22,10 @@ public interface IS3StorageService
     /// </summary>
     /// <param name="file">The file to upload.</param>
     /// <param name="folderName">The folder path within the bucket.</param>
-    /// <param name="progress">Optional progress reporter.</param>
+    /// <param name="progress">Progress reporter, or null for none.</param>
     /// <param name="cancellationToken">Cancellation token for the operation.</param>
     /// <returns>The public URL of the uploaded file.</returns>
-    Task<string> UploadFileAsync(IFormFile file, string folderName, IUploadProgress? progress = null, CancellationToken cancellationToken = default);
+    Task<string> UploadFileAsync(IFormFile file, string folderName, IUploadProgress? progress, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Downloads a file from S3 storage.
@@ -140,7 +140,8 @@ public interface IS3StorageService
     /// <param name="partNumber">Part number (1-indexed).</param>
     /// <param name="partStream">The part data stream.</param>
     /// <param name="cancellationToken">Cancellation token for the operation.</param>
-    Task UploadPartAsync(string key, string uploadId, int partNumber, Stream partStream, CancellationToken cancellationToken = default);
+    /// <returns>The part's ETag, for CompleteMultipartUploadAsync.</returns>
+    Task<string> UploadPartAsync(string key, string uploadId, int partNumber, Stream partStream, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Completes a multipart upload.
