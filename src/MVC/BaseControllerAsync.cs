@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using RalraTra.Common.AppConfigurations;
 using RalraTra.Common.Extensions;
@@ -233,16 +234,16 @@ namespace RalraTra.Web.MVC
                 if (!User.HasPermission(typeof(TEntity).Name, "delete"))
                 {
                     TempData.SetError($"Unauthorized: You can not delete this resource.");
-                    return new StatusCodeResult(401);
+                    return new StatusCodeResult(StatusCodes.Status401Unauthorized);
                 }
 
                 await _service.SoftDeleteAsync(id);
 
-                return new StatusCodeResult(200);
+                return new StatusCodeResult(StatusCodes.Status200OK);
             }
             catch (Exception)
             {
-                return new StatusCodeResult(500);
+                return new StatusCodeResult(StatusCodes.Status500InternalServerError);
             }
         }
 

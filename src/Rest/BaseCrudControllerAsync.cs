@@ -1,6 +1,7 @@
 using System.Linq.Expressions;
 using AutoMapper;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
@@ -126,7 +127,7 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
         }
 
         model = await _service.CreateAsync(x);
-        return this.StatusCode(201, model);
+        return this.StatusCode(StatusCodes.Status201Created, model);
     }
 
     #endregion POST
@@ -185,7 +186,7 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
         }
 
         model = await _service.UpdateAsync(x);
-        return StatusCode(200, model);
+        return StatusCode(StatusCodes.Status200OK, model);
     }
 
     #endregion PUT
@@ -199,7 +200,7 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
 
         var model = await _service.DeleteAsync(id);
 
-        return this.StatusCode(200, model);
+        return this.StatusCode(StatusCodes.Status200OK, model);
     }
 
     #endregion DELETE
@@ -212,7 +213,7 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
         if (id == null) return this.NotFound(id);
 
         var model = await _service.PurgeAsync(id);
-        return this.StatusCode(200, model);
+        return this.StatusCode(StatusCodes.Status200OK, model);
     }
 
     #endregion PURGE

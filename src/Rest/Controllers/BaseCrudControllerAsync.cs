@@ -156,7 +156,7 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
       // repository stored.
       model = await _service.CreateAsync(entity, cancellationToken);
 
-      return StatusCode(201, model);
+      return StatusCode(StatusCodes.Status201Created, model);
    }
 
    [HttpPut]
@@ -192,7 +192,7 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
 
       model = await _service.UpdateAsync(entity, cancellationToken);
 
-      return StatusCode(200, model);
+      return StatusCode(StatusCodes.Status200OK, model);
    }
 
    [HttpDelete("{id}")]
@@ -207,7 +207,7 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
 
       var result = await _service.DeleteAsync(id, cancellationToken);
 
-      return StatusCode(200, result);
+      return StatusCode(StatusCodes.Status200OK, result);
    }
 
    [HttpDelete("{id}/[action]")]
@@ -220,7 +220,7 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
 
       var result = await _service.PurgeAsync(id, cancellationToken);
 
-      return StatusCode(200, result);
+      return StatusCode(StatusCodes.Status200OK, result);
    }
 
    #region S3 Storage

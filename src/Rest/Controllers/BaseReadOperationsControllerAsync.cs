@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.EntityFrameworkCore.Query;
@@ -365,7 +366,7 @@ namespace RalraTra.Web.Rest.Controllers.Net6
             await _service.CreateAsync(itemReceived);
 
             // The response body is the mapped entity as saved, not the model that was posted.
-            return StatusCode(201, itemReceived);
+            return StatusCode(StatusCodes.Status201Created, itemReceived);
         }
 
         /// <summary>
@@ -404,7 +405,7 @@ namespace RalraTra.Web.Rest.Controllers.Net6
             await _service.UpdateAsync(itemReceived);
 
             // As with create, the updated entity is returned, not the incoming model.
-            return StatusCode(200, itemReceived);
+            return StatusCode(StatusCodes.Status200OK, itemReceived);
         }
 
         /// <summary>
@@ -425,7 +426,7 @@ namespace RalraTra.Web.Rest.Controllers.Net6
             //soft delete
             await _service.SoftDeleteAsync(id);
 
-            return StatusCode(200, id);
+            return StatusCode(StatusCodes.Status200OK, id);
         }
 
         protected internal PagedResult<object> MapToPagedResult(PagedResult<object> model)

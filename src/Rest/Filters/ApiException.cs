@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using System;
 using System.ComponentModel;
@@ -13,7 +14,7 @@ namespace RalraTra.Web.Rest.Filters
     public class ApiException : Exception
     {
         public ApiException() {
-            StatusCode = 500;
+            StatusCode = StatusCodes.Status500InternalServerError;
         }
 
         /// <summary>
@@ -22,14 +23,14 @@ namespace RalraTra.Web.Rest.Filters
         /// </summary>
         public ApiException(Exception ex) : base(ex.Message, ex)
         {
-            StatusCode = 500;
+            StatusCode = StatusCodes.Status500InternalServerError;
             Message = ex.Message;
             StackTrace = ex.StackTrace;
             Source = ex.Source;
             HelpLink = ex.HelpLink;
         }
         public ApiException(string message) {
-            StatusCode = 500;
+            StatusCode = StatusCodes.Status500InternalServerError;
             Message = message;
         }
         public ApiException(string message, int statusCode) : this(message) {

@@ -35,7 +35,7 @@ namespace RalraTra.Web.Rest.Filters
             // Known exception types keep their own message and status and are not logged.
             if (context.Exception is UnauthorizedAccessException)
             {
-                result = new ApiExceptionResult(context.Exception.Message, 401);
+                result = new ApiExceptionResult(context.Exception.Message, StatusCodes.Status401Unauthorized);
             }
 			else if(context.Exception is HttpRequestException httpRequestEx)
             {

@@ -49,11 +49,11 @@ namespace RalraTra.Web.Rest.Filters
 
             var value = result?.Value;
             // A result without an explicit status counts as 200.
-            var statusCode = result?.StatusCode ?? 200;
+            var statusCode = result?.StatusCode ?? StatusCodes.Status200OK;
 
             // A null value is treated as a failure even with a 2xx status, so an empty 200 or 204
             // becomes an error-detail result.
-            if (result == null || result.Value == null || statusCode >= 400)
+            if (result == null || result.Value == null || statusCode >= StatusCodes.Status400BadRequest)
             {
                 var placeholderKey = new
                 {
@@ -106,9 +106,7 @@ namespace RalraTra.Web.Rest.Filters
             // plain success.
             context.Result = statusCode switch
             {
-                // 201-response
-                201 => new ApiResourceCreatedResult(value ?? default, statusCode),
-                // 200-response
+                StatusCodes.Status201Created => new ApiResourceCreatedResult(value ?? default, statusCode),
                 _ => new ApiSuccessResult(value ?? default, statusCode)
             };
 

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 
 namespace RalraTra.Web.Rest.Responses;
@@ -16,7 +17,7 @@ public class ApiExceptionDetailResponse : ApiExceptionResponse
 	public ApiExceptionDetailResponse(Exception ex)
 		: base(ex.Message)
 	{
-		StatusCode = 500;
+		StatusCode = StatusCodes.Status500InternalServerError;
 		Message = ex?.Message;
 		StackTrace = ex?.StackTrace;
 		ExceptionType = ex?.GetType().FullName;

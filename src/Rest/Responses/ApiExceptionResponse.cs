@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Http;
+
 namespace RalraTra.Web.Rest.Responses;
 
 public class ApiExceptionResponse : ApiResponse
@@ -5,11 +7,11 @@ public class ApiExceptionResponse : ApiResponse
 	public ApiExceptionResponse()
 		: base()
 	{
-		StatusCode = 400;
+		StatusCode = StatusCodes.Status400BadRequest;
 	}
 	public ApiExceptionResponse(string? message) : base()
 	{
-		StatusCode = 400;
+		StatusCode = StatusCodes.Status400BadRequest;
 		Message = message;
 	}
 	public ApiExceptionResponse(int? statusCode) : base(statusCode) { }

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using RalraTra.Primitives.Types.Models;
 
 namespace RalraTra.Web.Rest.Responses;
@@ -7,10 +8,10 @@ public class ApiKeyValueSuccessResponse<T> : ApiSuccessResponse<KeyValuePair<T>>
 	public ApiKeyValueSuccessResponse(KeyValuePair<T>? content = null) : base(content)
 	{
 		Content = content is null ? null : content;
-		StatusCode = 200;
+		StatusCode = StatusCodes.Status200OK;
 	}
 
-	public ApiKeyValueSuccessResponse(int statusCode = 200, KeyValuePair<T>? content = null) : base(content, statusCode)
+	public ApiKeyValueSuccessResponse(int statusCode = StatusCodes.Status200OK, KeyValuePair<T>? content = null) : base(content, statusCode)
 	{
 		Content = content is null ? null : content;
 		StatusCode = statusCode;

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using RalraTra.Primitives.Types.Models;
 
 namespace RalraTra.Web.Rest.Responses
@@ -11,9 +12,9 @@ namespace RalraTra.Web.Rest.Responses
         public ApiNameValueSuccessResponse(NameValuePair<T> content = null) : base(content)
         {
             Content = content ?? null;
-            StatusCode = 200;
+            StatusCode = StatusCodes.Status200OK;
         }
-        public ApiNameValueSuccessResponse(NameValuePair<T> content = null, int statusCode = 200) : base(content, statusCode)
+        public ApiNameValueSuccessResponse(NameValuePair<T> content = null, int statusCode = StatusCodes.Status200OK) : base(content, statusCode)
         {
             Content = content ?? null;
             StatusCode = statusCode;

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using RalraTra.Common.Paging;
 using RalraTra.Primitives.Types.Models;
 
@@ -11,9 +12,9 @@ namespace RalraTra.Web.Rest.Responses
         public ApiPagedSuccessResponse(PagedResult<T> content = null) : base(content)
         {
             Content = content ?? null;
-            StatusCode = 200;
+            StatusCode = StatusCodes.Status200OK;
         }
-        public ApiPagedSuccessResponse(PagedResult<T> content = null, int statusCode = 200) : base(content, statusCode)
+        public ApiPagedSuccessResponse(PagedResult<T> content = null, int statusCode = StatusCodes.Status200OK) : base(content, statusCode)
         {
             Content = content ?? null;
             StatusCode = statusCode;

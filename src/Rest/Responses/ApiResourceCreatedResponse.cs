@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Http;
+
 namespace RalraTra.Web.Rest.Responses
 {
     /// <summary>
@@ -9,10 +11,10 @@ namespace RalraTra.Web.Rest.Responses
         public ApiResourceCreatedResponse(T content) : base(content)
         {
             Content = content ?? default;
-            StatusCode = 201;
+            StatusCode = StatusCodes.Status201Created;
         }
 
-        public ApiResourceCreatedResponse(T content = null, int statusCode = 201) : base(content, statusCode)
+        public ApiResourceCreatedResponse(T content = null, int statusCode = StatusCodes.Status201Created) : base(content, statusCode)
         {
             Content = content ?? default;
             StatusCode = statusCode;
@@ -30,10 +32,10 @@ namespace RalraTra.Web.Rest.Responses
         public ApiResourceCreatedResponse(object content)
         {
             Content = content ?? null;
-            StatusCode = 201;
+            StatusCode = StatusCodes.Status201Created;
         }
 
-        public ApiResourceCreatedResponse(object content = null, int? statusCode = 201)
+        public ApiResourceCreatedResponse(object content = null, int? statusCode = StatusCodes.Status201Created)
         {
             Content = content ?? null;
             StatusCode = statusCode;

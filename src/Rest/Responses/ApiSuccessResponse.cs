@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Http;
+
 namespace RalraTra.Web.Rest.Responses
 {
     /// <summary>
@@ -10,10 +12,10 @@ namespace RalraTra.Web.Rest.Responses
         public ApiSuccessResponse(object content = null)
         {
             Content = content ?? null;
-            StatusCode = 200;
+            StatusCode = StatusCodes.Status200OK;
         }
 
-        public ApiSuccessResponse(object content = null, int? statusCode = 200)
+        public ApiSuccessResponse(object content = null, int? statusCode = StatusCodes.Status200OK)
         {
             Content = content ?? null;
             StatusCode = statusCode;
@@ -30,10 +32,10 @@ namespace RalraTra.Web.Rest.Responses
         public ApiSuccessResponse(T content)
         {
             Content = content;
-            StatusCode = 200;
+            StatusCode = StatusCodes.Status200OK;
         }
 
-        public ApiSuccessResponse(T content, int? statusCode = 200)
+        public ApiSuccessResponse(T content, int? statusCode = StatusCodes.Status200OK)
         {
             Content = content;
             StatusCode = statusCode;

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using RalraTra.Web.Rest.Filters;
 using RalraTra.Web.Rest.Responses;
@@ -22,7 +23,7 @@ public class ApiExceptionDetailResult : ObjectResult
 	public ApiExceptionDetailResult(Exception value)
 	   : base(value: null)
 	{
-		StatusCode = 500;
+		StatusCode = StatusCodes.Status500InternalServerError;
 		Value = new ApiExceptionDetailResponse(new ApiException(value));
 	}
 }

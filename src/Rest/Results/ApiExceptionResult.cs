@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using RalraTra.Web.Rest.Responses;
 
@@ -20,7 +21,7 @@ public class ApiExceptionResult : ObjectResult
 		Value = new ApiExceptionResponse(message, statusCode);
 	}
 
-	public ApiExceptionResult(string message) : this(message, 500) { }
+	public ApiExceptionResult(string message) : this(message, StatusCodes.Status500InternalServerError) { }
 	public string? Message { get; set; }
 	public DateTime TimeStamp { get; set; }
 }

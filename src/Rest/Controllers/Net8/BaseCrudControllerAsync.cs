@@ -177,7 +177,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
 
             model = await _service.CreateAsync(item, cancellationToken);
 
-            return StatusCode(201, model);
+            return StatusCode(StatusCodes.Status201Created, model);
         }
 
         [HttpPut]
@@ -207,7 +207,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
             }
 
             model = await _service.UpdateAsync(item, cancellationToken);
-            return StatusCode(200, model);
+            return StatusCode(StatusCodes.Status200OK, model);
         }
 
         [HttpDelete("{id}")]
@@ -217,7 +217,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
                 return NotFound(id);
 
             var model = await _service.DeleteAsync(id, cancellationToken: cancellationToken);
-            return StatusCode(200, model);
+            return StatusCode(StatusCodes.Status200OK, model);
         }
 
         [HttpDelete("{id}/[action]")]
@@ -227,7 +227,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
                 return NotFound(id);
 
             var model = await _service.PurgeAsync(id, cancellationToken: cancellationToken);
-            return StatusCode(200, model);
+            return StatusCode(StatusCodes.Status200OK, model);
         }
 
         #region File Upload Storage Methods

@@ -59,7 +59,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
 
             await _service.CreateAsync(entity, cancellationToken);
 
-            return StatusCode(201, entity);
+            return StatusCode(StatusCodes.Status201Created, entity);
         }
 
         [HttpPut]
@@ -97,7 +97,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
 
             await _service.UpdateAsync(entity, cancellationToken);
 
-            return StatusCode(200, entity);
+            return StatusCode(StatusCodes.Status200OK, entity);
         }
 
         [HttpDelete("{id}")]
@@ -110,7 +110,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
 
             ModelType model = await _service.DeleteAsync(id: id, cancellationToken);
 
-            return StatusCode(200, model);
+            return StatusCode(StatusCodes.Status200OK, model);
         }
 
         [HttpDelete("{id}/[action]")]
@@ -123,7 +123,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
 
             bool isPurged = await _service.PurgeAsync(id: id, cancellationToken);
 
-            return StatusCode(200, isPurged);
+            return StatusCode(StatusCodes.Status200OK, isPurged);
         }
 
         protected async Task PostFilesS3StorageAsync(EntityType entity, IFormFileCollection files, CancellationToken cancellationToken = default)
