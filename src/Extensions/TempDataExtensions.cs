@@ -12,7 +12,7 @@ public static class TempDataExtensions
     {
         ArgumentNullException.ThrowIfNull(dic);
         if (string.IsNullOrEmpty(key)) throw new ArgumentException("Key cannot be null or empty", nameof(key));
-        dic[key] = itm == null ? null : (object)itm;
+        dic[key] = itm;
     }
 
     public static T? Get<T>(this ITempDataDictionary dic, string key)

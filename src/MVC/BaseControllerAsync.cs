@@ -50,8 +50,8 @@ namespace RalraTra.Web.MVC
             // The unit of work must expose a public property named after the entity type plus
             // "Service" (an entity Order needs OrderService). If it is missing, the
             // null-conditional leaves _service null and the first repository call throws.
-            _service = ((IRepositoryAsync<TEntity, TDBContext>)(typeof(TIUnitOfWork)
-                .GetProperty($"{typeof(TEntity).Name}" + "Service")?.GetValue(_uow)));
+            _service = (IRepositoryAsync<TEntity, TDBContext>)typeof(TIUnitOfWork)
+                .GetProperty($"{typeof(TEntity).Name}Service")?.GetValue(_uow);
 
             if (appSettingOptions != null)
                 _appSettings = appSettingOptions.Value;

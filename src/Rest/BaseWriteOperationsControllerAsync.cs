@@ -115,7 +115,7 @@ where IUnitOfWorkType : class, IUnitOfWork<DBContextType>
             var serverRootPath = ContentOrWebRootPath ?? throw new ArgumentNullException(nameof(ContentOrWebRootPath), "Content/Web Root Path cannot be null.");
             var propName = string.Empty;
             var folderPath = string.Empty;
-            var dynamicUri = string.Empty;
+            var virtualDirectoryName = string.Empty;
 
             if (MediaSaveOptions != null)
             {
@@ -125,15 +125,12 @@ where IUnitOfWorkType : class, IUnitOfWork<DBContextType>
 
             if (_appSettings?.VirtualDirectory?.IsEnabled ?? false)
             {
-                var v = _appSettings?.VirtualDirectory?.Name;
+                virtualDirectoryName = _appSettings?.VirtualDirectory?.Name;
 
-                if (v == null)
+                if (virtualDirectoryName == null)
                 {
                     throw new ArgumentException("Virtual Directory Name cannot be null.", nameof(_appSettings.VirtualDirectory.Name));
                 }
-                
-                dynamicUri = _appSettings?.VirtualDirectory?.Name;
-
             }
 
             if (MediaSaveOptions.HasImageCollection == true)
@@ -147,7 +144,7 @@ where IUnitOfWorkType : class, IUnitOfWork<DBContextType>
                 var urlProp = stored == null ? null : GetPropertyValueIfExists<ModelType, string>(stored, propName);
                 
                 if (!string.IsNullOrEmpty(urlProp)) {
-                    var existingPath = Request.CheckAndGetDynamicUri(urlProp, dynamicUri);
+                    var existingPath = Request.CheckAndGetDynamicUri(urlProp, virtualDirectoryName);
 
                     if (!string.IsNullOrEmpty(existingPath) && IsWithinFolder(existingPath, folderPath, serverRootPath))
                     {

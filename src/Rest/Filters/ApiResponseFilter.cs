@@ -55,12 +55,6 @@ namespace RalraTra.Web.Rest.Filters
             // becomes an error-detail result.
             if (result == null || result.Value == null || statusCode >= StatusCodes.Status400BadRequest)
             {
-                var placeholderKey = new
-                {
-                    Filter = nameof(ApiResponseFilter),
-                    Method = nameof(OnResultExecutionAsync),
-                    Controller = "Controller"
-                };
                 string contextResultJson;
                 try
                 {
@@ -74,16 +68,16 @@ namespace RalraTra.Web.Rest.Filters
                 }
                 _logger.LogError(
                     "[-- {Filter}.{Method}:{Controller} ---] : {ResultJson}",
-                    placeholderKey.Filter,
-                    placeholderKey.Method,
-                    placeholderKey.Controller,
+                    nameof(ApiResponseFilter),
+                    nameof(OnResultExecutionAsync),
+                    "Controller",
                     contextResultJson);
 
                 // Validation problems are tested first because that type derives from
                 // ProblemDetails and would otherwise match the next branch.
-                if (value is HttpValidationProblemDetails validationFailureOptions)
+                if (value is HttpValidationProblemDetails validationProblemDetails)
                 {
-                    context.Result = new ApiExceptionDetailResult(validationFailureOptions, statusCode);
+                    context.Result = new ApiExceptionDetailResult(validationProblemDetails, statusCode);
                 }
                 else if (value is ProblemDetails problemDetails)
                 {
@@ -106,8 +100,8 @@ namespace RalraTra.Web.Rest.Filters
             // plain success.
             context.Result = statusCode switch
             {
-                StatusCodes.Status201Created => new ApiResourceCreatedResult(value ?? default, statusCode),
-                _ => new ApiSuccessResult(value ?? default, statusCode)
+                StatusCodes.Status201Created => new ApiResourceCreatedResult(value, statusCode),
+                _ => new ApiSuccessResult(value, statusCode)
             };
 
             await next();

@@ -37,9 +37,8 @@ public class ApiExceptionDetailResponse : ApiExceptionResponse
 	public ApiExceptionDetailResponse(object? exception, int? statusCode)
 		: base(statusCode)
 	{
-		if (exception is not null && exception is Exception)
+		if (exception is Exception ex)
 		{
-			var ex = exception as Exception;
 			Message = ex?.Message;
 			StackTrace = ex?.StackTrace;
 			ExceptionType = ex?.GetType().FullName;

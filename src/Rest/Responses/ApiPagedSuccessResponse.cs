@@ -11,12 +11,12 @@ namespace RalraTra.Web.Rest.Responses
     {
         public ApiPagedSuccessResponse(PagedResult<T> content = null) : base(content)
         {
-            Content = content ?? null;
+            Content = content;
             StatusCode = StatusCodes.Status200OK;
         }
         public ApiPagedSuccessResponse(PagedResult<T> content = null, int statusCode = StatusCodes.Status200OK) : base(content, statusCode)
         {
-            Content = content ?? null;
+            Content = content;
             StatusCode = statusCode;
         }
     }

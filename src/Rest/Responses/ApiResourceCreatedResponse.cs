@@ -10,13 +10,13 @@ namespace RalraTra.Web.Rest.Responses
     {
         public ApiResourceCreatedResponse(T content) : base(content)
         {
-            Content = content ?? default;
+            Content = content;
             StatusCode = StatusCodes.Status201Created;
         }
 
         public ApiResourceCreatedResponse(T content = null, int statusCode = StatusCodes.Status201Created) : base(content, statusCode)
         {
-            Content = content ?? default;
+            Content = content;
             StatusCode = statusCode;
         }
     }
@@ -31,13 +31,13 @@ namespace RalraTra.Web.Rest.Responses
 
         public ApiResourceCreatedResponse(object content)
         {
-            Content = content ?? null;
+            Content = content;
             StatusCode = StatusCodes.Status201Created;
         }
 
         public ApiResourceCreatedResponse(object content = null, int? statusCode = StatusCodes.Status201Created)
         {
-            Content = content ?? null;
+            Content = content;
             StatusCode = statusCode;
         }
     }

@@ -11,13 +11,13 @@ namespace RalraTra.Web.Rest.Responses
 
         public ApiSuccessResponse(object content = null)
         {
-            Content = content ?? null;
+            Content = content;
             StatusCode = StatusCodes.Status200OK;
         }
 
         public ApiSuccessResponse(object content = null, int? statusCode = StatusCodes.Status200OK)
         {
-            Content = content ?? null;
+            Content = content;
             StatusCode = statusCode;
         }
     }

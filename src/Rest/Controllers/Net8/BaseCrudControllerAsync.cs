@@ -44,7 +44,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
                 (IRepositoryAsync<EntityType, ModelType, DBContextType>)
                     typeof(IUnitOfWorkType)
                         .GetProperty(typeof(EntityType).Name + "Service")
-                        ?.GetValue(_uow)!;
+                        ?.GetValue(_uow);
             MediaSaveOptions = mediaSaveOptions ?? new MediaSaveOptions();
         }
 
@@ -61,7 +61,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
         {
             var results = await _service.GetAsync(
                 include: include,
-                @where,
+                where,
                 select: select,
                 sortOptions,
                 trackable: trackable,
@@ -134,7 +134,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
 
             var results = await _service.PagedAsync(
                 include: include,
-                @where: where,
+                where: where,
                 select: select,
                 pagingOptions: pagingOptions,
                 searchOptions: searchOptions,
@@ -162,7 +162,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
                 SetPropertyValueIfExists(
                     item,
                     nameof(IAuditable.CreatedBy),
-                    base.HttpContext?.User?.Identity?.GetUserId() ?? "Missing Account ID"
+                    HttpContext?.User?.Identity?.GetUserId() ?? "Missing Account ID"
                 );
             }
 
@@ -193,7 +193,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
                 SetPropertyValueIfExists(
                     item,
                     nameof(IAuditable.UpdatedBy),
-                    base.HttpContext?.User?.Identity?.GetUserId() ?? "Missing Account ID"
+                    HttpContext?.User?.Identity?.GetUserId() ?? "Missing Account ID"
                 );
             }
 
@@ -254,13 +254,13 @@ namespace RalraTra.Web.Rest.Controllers.Net8
                 SetPropertyValueIfExists(
                     entity,
                     filePropertyName,
-                    await files.SaveToS3StorageGetKeys(s3StorageService!, fileFolderPath, cancellationToken)
+                    await files.SaveToS3StorageGetKeys(s3StorageService, fileFolderPath, cancellationToken)
                 );
             else
                 SetPropertyValueIfExists(
                     entity,
                     filePropertyName,
-                    await files.SaveToS3StorageGetKey(s3StorageService!, fileFolderPath, cancellationToken)
+                    await files.SaveToS3StorageGetKey(s3StorageService, fileFolderPath, cancellationToken)
                 );
         }
 
@@ -287,7 +287,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
                 SetPropertyValueIfExists(
                     entity,
                     filePropertyName,
-                    await files.SaveToS3StorageGetKeys(s3StorageService!, fileFolderPath, cancellationToken)
+                    await files.SaveToS3StorageGetKeys(s3StorageService, fileFolderPath, cancellationToken)
                 );
             else
             {
@@ -295,12 +295,12 @@ namespace RalraTra.Web.Rest.Controllers.Net8
                 var stored = await _service.GetByIdAsync(GetPropertyValueIfExists<EntityType, object>(entity, nameof(IEntity.Id))?.ToString(), cancellationToken: cancellationToken);
                 var oldFileUrl = stored == null ? null : GetPropertyValueIfExists<ModelType, string>(stored, filePropertyName);
                 if (!string.IsNullOrEmpty(oldFileUrl))
-                    await files.DeleteFileFromS3Storage(s3StorageService!, oldFileUrl, cancellationToken);
+                    await files.DeleteFileFromS3Storage(s3StorageService, oldFileUrl, cancellationToken);
 
                 SetPropertyValueIfExists(
                     entity,
                     filePropertyName,
-                    await files.SaveToS3StorageGetKey(s3StorageService!, fileFolderPath, cancellationToken)
+                    await files.SaveToS3StorageGetKey(s3StorageService, fileFolderPath, cancellationToken)
                 );
             }
         }
