@@ -107,9 +107,9 @@ namespace RalraTra.Web.Rest
 
             if (prop != null)
             {
-                object? numValue = prop.GetValue(m);
+                object? value = prop.GetValue(m);
 
-                if (numValue is TResult result)
+                if (value is TResult result)
                 {
                     return result;
                 }
@@ -143,18 +143,18 @@ namespace RalraTra.Web.Rest
         {
             get
             {
-                HttpRequest? r = HttpContext?.Request;
+                HttpRequest? request = HttpContext?.Request;
                 // HasFormContentType already guarantees ContentType is set, so the StartsWith
                 // calls below cannot see null.
-                if (r != null && r.HasFormContentType)
+                if (request != null && request.HasFormContentType)
                 {
-                    if (r.ContentType.StartsWith("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase) ||
-                        r.ContentType.StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase))
+                    if (request.ContentType.StartsWith("application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase) ||
+                        request.ContentType.StartsWith("multipart/form-data", StringComparison.OrdinalIgnoreCase))
                     {
 
                         // Reading Form parses the request body; an urlencoded body always yields
                         // zero files, so this returns false.
-                        return (r.Form?.Files?.Count > 0);
+                        return (request.Form?.Files?.Count > 0);
                     }
                 }
 

@@ -91,13 +91,13 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
     {
         if (model == null) return this.BadRequest(model);
 
-        var x = _mapper.Map<EntityType>(model);
+        var entity = _mapper.Map<EntityType>(model);
 
-        if (x is null) return this.BadRequest(model);
+        if (entity is null) return this.BadRequest(model);
 
         if (IsAuditable)
         {
-            this.SetPropertyValueIfExists(x, nameof(IAuditable.CreatedBy), HttpContext?.User?.Identity?.GetUserId() ?? "Missing Account ID");
+            this.SetPropertyValueIfExists(entity, nameof(IAuditable.CreatedBy), HttpContext?.User?.Identity?.GetUserId() ?? "Missing Account ID");
         }
 
         if (this.HasValidFileUpload && this.MediaSaveOptions != null)
@@ -121,12 +121,12 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
             }
 
             if (MediaSaveOptions.HasImageCollection)
-                this.SetPropertyValueIfExists(x, propertyName, files.SaveFilesGetServerPaths(folderPath, webRootPath));
+                this.SetPropertyValueIfExists(entity, propertyName, files.SaveFilesGetServerPaths(folderPath, webRootPath));
             else
-                this.SetPropertyValueIfExists(x, propertyName, files.SaveFileGetServerPath(folderPath, webRootPath));
+                this.SetPropertyValueIfExists(entity, propertyName, files.SaveFileGetServerPath(folderPath, webRootPath));
         }
 
-        model = await _service.CreateAsync(x);
+        model = await _service.CreateAsync(entity);
         return this.StatusCode(StatusCodes.Status201Created, model);
     }
 
@@ -139,13 +139,13 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
     {
         if (model == null) return this.BadRequest(model);
 
-        var x = _mapper.Map<EntityType>(model);
+        var entity = _mapper.Map<EntityType>(model);
 
-        if (x is null) return this.BadRequest(model);
+        if (entity is null) return this.BadRequest(model);
 
         if (IsAuditable)
         {
-            this.SetPropertyValueIfExists(x, nameof(IAuditable.UpdatedBy), HttpContext?.User?.Identity?.GetUserId() ?? "Missing Account ID");
+            this.SetPropertyValueIfExists(entity, nameof(IAuditable.UpdatedBy), HttpContext?.User?.Identity?.GetUserId() ?? "Missing Account ID");
         }
 
         if (this.HasValidFileUpload && this.MediaSaveOptions != null)
@@ -168,11 +168,11 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
             }
 
             if (MediaSaveOptions.HasImageCollection)
-                this.SetPropertyValueIfExists(x, propertyName, files.SaveFilesGetServerPaths(folderPath, webRootPath));
+                this.SetPropertyValueIfExists(entity, propertyName, files.SaveFilesGetServerPaths(folderPath, webRootPath));
             else
             {
                 // The old file is the one stored on the record, not one the client names.
-                var stored = await _service.GetByIdAsync(this.GetPropertyValueIfExists<EntityType, object>(x, nameof(IEntity.Id))?.ToString());
+                var stored = await _service.GetByIdAsync(this.GetPropertyValueIfExists<EntityType, object>(entity, nameof(IEntity.Id))?.ToString());
                 var existingPath = stored == null ? null : this.GetPropertyValueIfExists<ModelType, string>(stored, propertyName);
 
                 if (!string.IsNullOrEmpty(existingPath))
@@ -181,11 +181,11 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
 
                     files.DeleteFileFromServer(dynamicUri, webRootPath);
                 }
-                this.SetPropertyValueIfExists(x, propertyName, files.SaveFileGetServerPath(folderPath, webRootPath));
+                this.SetPropertyValueIfExists(entity, propertyName, files.SaveFileGetServerPath(folderPath, webRootPath));
             }
         }
 
-        model = await _service.UpdateAsync(x);
+        model = await _service.UpdateAsync(entity);
         return StatusCode(StatusCodes.Status200OK, model);
     }
 
@@ -224,13 +224,13 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
 
     protected internal PagedResult<ModelType> MapToPagedResult(PagedResult<EntityType> model)
     {
-        var _m = new PagedResult<ModelType>();
+        var result = new PagedResult<ModelType>();
 
         if (model != null && model?.ItemsCount > 0)
         {
             var items = model?.Items?.Select(x => this.MapToModel(x));
 
-            _m = new PagedResult<ModelType>
+            result = new PagedResult<ModelType>
             {
                 Items = items,
                 Limit = model?.Limit,
@@ -240,25 +240,25 @@ public abstract class BaseCrudControllerAsync<EntityType, ModelType, DBContextTy
             };
         }
 
-        return _m;
+        return result;
     }
 
     protected internal PagedResult<object> MapToPagedResult(PagedResult<object> model)
     {
         if (model == null) return new PagedResult<object>();
 
-        var _m = model?.Items?.Select(x => this.MapToModel(x)) ?? Enumerable.Empty<object>();
+        var items = model?.Items?.Select(x => this.MapToModel(x)) ?? Enumerable.Empty<object>();
 
-        var m = new PagedResult<object>()
+        var result = new PagedResult<object>()
         {
-            Items = [.. _m],
+            Items = [.. items],
             Limit = model?.Limit,
             Offset = model?.Offset,
             ItemsCount = model.ItemsCount,
             TotalItemsCount = model.TotalItemsCount
         };
 
-        return m;
+        return result;
     }
 
     protected internal bool IsIEntity => typeof(IEntity).IsAssignableFrom(typeof(EntityType)) || typeof(IEntity<int>).IsAssignableFrom(typeof(EntityType)) || typeof(IEntity<long>).IsAssignableFrom(typeof(EntityType)) || typeof(IEntity<double>).IsAssignableFrom(typeof(EntityType)) || typeof(IEntity<char>).IsAssignableFrom(typeof(EntityType)) || typeof(IEntity<string>).IsAssignableFrom(typeof(EntityType));

@@ -85,7 +85,7 @@ namespace RalraTra.Web.Rest.Controllers
             }
         }
 
-        #region Utilities ::1.01
+        #region Utilities
 
         // ** Sets entity property by name for any entity/model class, if the property exists
         protected internal void SetPropertyValueIfExists<T>(T model, string propertyName, dynamic value)

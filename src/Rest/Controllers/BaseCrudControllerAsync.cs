@@ -138,17 +138,17 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
       // files remain in storage.
       if (HasValidFileUpload && MediaSaveOptions != null)
       {
-         var file = HttpContext?.Request?.Form?.Files;
+         var files = HttpContext?.Request?.Form?.Files;
 
          // S3 is chosen only when the setting is present and enabled. Anything missing falls back
          // to local storage.
          if (_appSettings?.S3Storage?.IsEnabled ?? false)
          {
-            await PostFilesS3StorageAsync(entity, file, cancellationToken);
+            await PostFilesS3StorageAsync(entity, files, cancellationToken);
          }
          else
          {
-            await PostFilesLocalStorageAsync(entity, file, cancellationToken);
+            await PostFilesLocalStorageAsync(entity, files, cancellationToken);
          }
       }
 
@@ -178,15 +178,15 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
 
       if (HasValidFileUpload && MediaSaveOptions != null)
       {
-         var file = HttpContext?.Request?.Form?.Files;
+         var files = HttpContext?.Request?.Form?.Files;
 
          if (_appSettings?.S3Storage?.IsEnabled ?? false)
          {
-            await PutFilesS3StorageAsync(entity, model, file, cancellationToken);
+            await PutFilesS3StorageAsync(entity, model, files, cancellationToken);
          }
          else
          {
-            await PutFilesLocalStorageAsync(entity, model, file, cancellationToken);
+            await PutFilesLocalStorageAsync(entity, model, files, cancellationToken);
          }
       }
 
@@ -235,15 +235,15 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
 
       // Missing configuration throws only once a file has actually arrived, so endpoints without
       // uploads work unconfigured.
-      var o = MediaSaveOptions ?? throw new InvalidOperationException("Media save options are not configured.");
+      var saveOptions = MediaSaveOptions ?? throw new InvalidOperationException("Media save options are not configured.");
       var s3 = _s3StorageService ?? throw new InvalidOperationException("S3 storage service is not configured.");
 
-      string propertyName = o.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
-      string folderPath = o.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
+      string propertyName = saveOptions.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
+      string folderPath = saveOptions.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
 
       // HasImageCollection selects between storing a list of keys and a single key in the same
       // property. The property's type must match, or the set fails.
-      if (o.HasImageCollection)
+      if (saveOptions.HasImageCollection)
       {
          SetPropertyValueIfExists(
             entity,
@@ -274,14 +274,14 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
       if (files == null || files.Count == 0)
          return;
 
-      var o = MediaSaveOptions ?? throw new InvalidOperationException("Media save options are not configured.");
+      var saveOptions = MediaSaveOptions ?? throw new InvalidOperationException("Media save options are not configured.");
       var s3StorageService = _s3StorageService ?? throw new InvalidOperationException("S3 storage service is not configured.");
 
-      string filePropertyName = o.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
-      string fileFolderPath = o.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
+      string filePropertyName = saveOptions.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
+      string fileFolderPath = saveOptions.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
 
       // Collection uploads only add new keys; earlier objects are not removed here.
-      if (o.HasImageCollection)
+      if (saveOptions.HasImageCollection)
       {
          SetPropertyValueIfExists(
             entity,
@@ -327,7 +327,7 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
       if (files == null || files.Count == 0)
          return;
 
-      var o = MediaSaveOptions ?? throw new InvalidOperationException("Media save options are not configured.");
+      var saveOptions = MediaSaveOptions ?? throw new InvalidOperationException("Media save options are not configured.");
 
       // Only the virtual directory name's presence is validated here; creation does not use it.
       if (_appSettings?.VirtualDirectory?.IsEnabled ?? false)
@@ -336,10 +336,10 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
       }
 
       string contentOrWebRootPath = ContentOrWebRootPath ?? throw new InvalidOperationException("Content/Web root path cannot be null.");
-      string propertyName = o.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
-      string folderPath = o.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
+      string propertyName = saveOptions.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
+      string folderPath = saveOptions.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
 
-      if (o.HasImageCollection)
+      if (saveOptions.HasImageCollection)
       {
          SetPropertyValueIfExists(
             entity,
@@ -370,11 +370,11 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
       if (files == null || files.Count == 0)
          return;
 
-      var o = MediaSaveOptions ?? throw new InvalidOperationException("Media save options are not configured.");
+      var saveOptions = MediaSaveOptions ?? throw new InvalidOperationException("Media save options are not configured.");
 
-      string contentRootPathString = ContentOrWebRootPath ?? throw new InvalidOperationException("Content/Web root path cannot be null.");
-      string filePropertyName = o.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
-      string fileFolderPath = o.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
+      string contentOrWebRootPath = ContentOrWebRootPath ?? throw new InvalidOperationException("Content/Web root path cannot be null.");
+      string filePropertyName = saveOptions.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
+      string fileFolderPath = saveOptions.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
 
       string virtualDirectory = string.Empty;
 
@@ -385,14 +385,14 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
          virtualDirectory = _appSettings?.VirtualDirectory?.Name ?? throw new InvalidOperationException("Virtual directory name cannot be null.");
       }
 
-      if (o.HasImageCollection)
+      if (saveOptions.HasImageCollection)
       {
          SetPropertyValueIfExists(
             entity,
             filePropertyName,
             await files.SaveFilesGetServerPathsAsync(
                fileFolderPath,
-               contentRootPathString,
+               contentOrWebRootPath,
                cancellationToken));
       }
       else
@@ -409,11 +409,11 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
             // The record's path was saved from a client's model, so the old file is deleted only
             // when the resolved path stays inside the content or web root; a value such as "../x"
             // is skipped and the new file is still saved.
-            if (IsWithinBasePath(contentRootPathString, relativeFilePath))
+            if (IsWithinBasePath(contentOrWebRootPath, relativeFilePath))
             {
                await files.DeleteFileFromServerAsync(
                   relativeFilePath,
-                  contentRootPathString,
+                  contentOrWebRootPath,
                   cancellationToken);
             }
          }
@@ -423,7 +423,7 @@ public abstract class BaseCrudControllerAsync<IdType, EntityType, ModelType, DBC
             filePropertyName,
             await files.SaveFileGetServerPathAsync(
                fileFolderPath,
-               contentRootPathString,
+               contentOrWebRootPath,
                cancellationToken));
       }
    }

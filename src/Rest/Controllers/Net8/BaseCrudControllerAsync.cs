@@ -241,16 +241,16 @@ namespace RalraTra.Web.Rest.Controllers.Net8
             if (files == null || files.Count == 0)
                 return;
 
-            var fileUpload =
+            var saveOptions =
                 MediaSaveOptions ?? throw new InvalidOperationException("Media save options are not configured.");
             var s3StorageService =
                 _s3StorageService ?? throw new InvalidOperationException("S3 storage service is not configured.");
             string filePropertyName =
-                fileUpload.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
+                saveOptions.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
             string fileFolderPath =
-                fileUpload.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
+                saveOptions.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
 
-            if (fileUpload.HasImageCollection)
+            if (saveOptions.HasImageCollection)
                 SetPropertyValueIfExists(
                     entity,
                     filePropertyName,
@@ -274,16 +274,16 @@ namespace RalraTra.Web.Rest.Controllers.Net8
             if (files == null || files.Count == 0)
                 return;
 
-            var fileUpload =
+            var saveOptions =
                 MediaSaveOptions ?? throw new InvalidOperationException("Media save options are not configured.");
             var s3StorageService =
                 _s3StorageService ?? throw new InvalidOperationException("S3 storage service is not configured.");
             string filePropertyName =
-                fileUpload.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
+                saveOptions.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
             string fileFolderPath =
-                fileUpload.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
+                saveOptions.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
 
-            if (fileUpload.HasImageCollection)
+            if (saveOptions.HasImageCollection)
                 SetPropertyValueIfExists(
                     entity,
                     filePropertyName,
@@ -314,7 +314,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
             if (files == null || files.Count == 0)
                 return;
 
-            var fileUpload =
+            var saveOptions =
                 MediaSaveOptions ?? throw new InvalidOperationException("Media save options are not configured.");
             if (_appSettings?.VirtualDirectory?.IsEnabled == true)
             {
@@ -323,11 +323,11 @@ namespace RalraTra.Web.Rest.Controllers.Net8
             }
             var webRootPath = ContentOrWebRootPath ?? throw new InvalidOperationException("Content/Web root path cannot be null.");
             string filePropertyName =
-                fileUpload.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
+                saveOptions.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
             string fileFolderPath =
-                fileUpload.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
+                saveOptions.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
 
-            if (fileUpload.HasImageCollection)
+            if (saveOptions.HasImageCollection)
                 SetPropertyValueIfExists(
                     entity,
                     filePropertyName,
@@ -351,13 +351,13 @@ namespace RalraTra.Web.Rest.Controllers.Net8
             if (files == null || files.Count == 0)
                 return;
 
-            var fileUpload =
+            var saveOptions =
                 MediaSaveOptions ?? throw new InvalidOperationException("Media save options are not configured.");
             var webRootPath = ContentOrWebRootPath ?? throw new InvalidOperationException("Content/Web root path cannot be null.");
             string filePropertyName =
-                fileUpload.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
+                saveOptions.PropertyName ?? throw new InvalidOperationException("Media save option property name cannot be null.");
             string fileFolderPath =
-                fileUpload.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
+                saveOptions.FolderPath ?? throw new InvalidOperationException("Media save option folder path cannot be null.");
             string virtualDirectoryName = string.Empty;
             if (_appSettings?.VirtualDirectory?.IsEnabled == true)
             {
@@ -367,7 +367,7 @@ namespace RalraTra.Web.Rest.Controllers.Net8
                 virtualDirectoryName = _appSettings!.VirtualDirectory!.Name;
             }
 
-            if (fileUpload.HasImageCollection)
+            if (saveOptions.HasImageCollection)
                 SetPropertyValueIfExists(
                     entity,
                     filePropertyName,
