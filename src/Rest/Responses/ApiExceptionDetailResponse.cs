@@ -39,10 +39,10 @@ public class ApiExceptionDetailResponse : ApiExceptionResponse
 	{
 		if (exception is Exception ex)
 		{
-			Message = ex?.Message;
-			StackTrace = ex?.StackTrace;
-			ExceptionType = ex?.GetType().FullName;
-			InnerMessage = ex?.InnerException?.Message;
+			Message = ex.Message;
+			StackTrace = ex.StackTrace;
+			ExceptionType = ex.GetType().FullName;
+			InnerMessage = ex.InnerException?.Message;
 			Errors = null;
 
 			return;

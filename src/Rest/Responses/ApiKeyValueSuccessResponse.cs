@@ -7,13 +7,11 @@ public class ApiKeyValueSuccessResponse<T> : ApiSuccessResponse<KeyValuePair<T>>
 {
 	public ApiKeyValueSuccessResponse(KeyValuePair<T>? content = null) : base(content)
 	{
-		Content = content;
 		StatusCode = StatusCodes.Status200OK;
 	}
 
 	public ApiKeyValueSuccessResponse(int statusCode = StatusCodes.Status200OK, KeyValuePair<T>? content = null) : base(content, statusCode)
 	{
-		Content = content;
 		StatusCode = statusCode;
 	}
 }

@@ -11,12 +11,10 @@ namespace RalraTra.Web.Rest.Responses
     {
         public ApiNameValueSuccessResponse(NameValuePair<T> content = null) : base(content)
         {
-            Content = content;
             StatusCode = StatusCodes.Status200OK;
         }
         public ApiNameValueSuccessResponse(NameValuePair<T> content = null, int statusCode = StatusCodes.Status200OK) : base(content, statusCode)
         {
-            Content = content;
             StatusCode = statusCode;
         }
     }

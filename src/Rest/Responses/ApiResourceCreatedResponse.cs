@@ -10,13 +10,11 @@ namespace RalraTra.Web.Rest.Responses
     {
         public ApiResourceCreatedResponse(T content) : base(content)
         {
-            Content = content;
             StatusCode = StatusCodes.Status201Created;
         }
 
         public ApiResourceCreatedResponse(T content = null, int statusCode = StatusCodes.Status201Created) : base(content, statusCode)
         {
-            Content = content;
             StatusCode = statusCode;
         }
     }
